@@ -13,7 +13,7 @@ using Xunit;
 
 public class AtmosphereTests
 {
-    static Host Start(double ut = 0, string body = "Kerbin", double lat = 0, double lon = 0) { return new Host(ut, body, lat, lon, 0, 0, 0, 0); }
+    static Host Start(double ut = 0) { return new Host(ut, "Kerbin", 0, 0, 0, 0, 0, 0); }
     static double Number(Structure s) { return ((ScalarValue)s).GetDoubleValue(); }
     static double Field(Structure lexicon, string key) { Structure v; ((Lexicon)lexicon).TryGetValue(new StringValue(key), out v); return Number(v); }
     static Exception Error(Host host, string expression) { return Record.Exception(() => host.Evaluate(expression)); }
@@ -172,7 +172,7 @@ public class AtmosphereTests
     [Fact]
     public void ForPredictionRules()
     {
-        Host host = Start(lat: 20, lon: 30);
+        Host host = Start();
         CelestialBody kerbin = host.Bodies["Kerbin"];
         AtmosphereVector spin = AtmosphereCapture.AngularVelocity(kerbin);
         Structure value = host.Evaluate("ADDONS:ATM:SNAPSHOT");
@@ -180,19 +180,12 @@ public class AtmosphereTests
         AtmosphereSnapshot snapshot = AtmosphereSnapshotValue.ForPrediction(args, host.Vessel, spin);
         Assert.Same(((AtmosphereSnapshotValue)value).Model, snapshot);
         Vector3d p = kerbin.GetWorldSurfacePosition(20, 30, 2000) - kerbin.position;
-        Structure at = value.GetSuffix("GETAT", Lexicon(20, 30, 2000));
+        Structure at = host.Evaluate("ADDONS:ATM:SNAPSHOT:GETAT(latitude=20,longitude=30,altitude=2000)");
         Assert.Equal(Field(at, "temperature"), snapshot.EvaluatePosition(p.x, p.y, p.z, 0).TemperatureK, 3);
         Assert.Throws<KOSException>(() => AtmosphereSnapshotValue.ForPrediction(args, host.Vessel, spin * 1.001));
         Lexicon other = new Lexicon(); other.Add(new StringValue("atmosphere"), host.Evaluate("ADDONS:ATM:SNAPSHOTBODY(Jool)"));
         Assert.Throws<KOSException>(() => AtmosphereSnapshotValue.ForPrediction(other, host.Vessel, spin));
         Lexicon wrong = new Lexicon(); wrong.Add(new StringValue("atmosphere"), ScalarValue.Create(1));
         Assert.Throws<KOSException>(() => AtmosphereSnapshotValue.ForPrediction(wrong, host.Vessel, spin));
-    }
-
-    static Lexicon Lexicon(double lat, double lon, double alt)
-    {
-        Lexicon l = new Lexicon();
-        l.Add(new StringValue("latitude"), ScalarValue.Create(lat)); l.Add(new StringValue("longitude"), ScalarValue.Create(lon)); l.Add(new StringValue("altitude"), ScalarValue.Create(alt));
-        return l;
     }
 }
