@@ -114,7 +114,7 @@ public class Orbit
 public class CelestialBody
 {
     public string bodyName;
-    public double Radius, gravParameter, rotationPeriod, initialRotation; // initialRotation in degrees at UT 0
+    public double Radius, gravParameter, rotationPeriod;
     public Orbit orbit;
     public bool atmosphere, atmosphereUsePressureCurve, atmospherePressureCurveIsNormalized, atmosphereUseTemperatureCurve, atmosphereTemperatureCurveIsNormalized;
     public double atmosphereDepth, atmosphereMolarMass, atmospherePressureSeaLevel, atmosphereTemperatureSeaLevel, atmosphereTemperatureLapseRate, atmosphereGasMassLapseRate;
@@ -131,9 +131,11 @@ public class CelestialBody
             return p;
         }
     }
-    double TurnRadians { get { return (initialRotation / 360 + Planetarium.GetUniversalTime() / rotationPeriod) % 1 * 2 * Math.PI; } }
-    public Transform bodyTransform { get { return new Transform((Vector3)position, Quaternion.AngleAxis((float)(TurnRadians * 180 / Math.PI), Vector3.up)); } }
-    public GameObject scaledBody { get { return new GameObject(new Transform((Vector3)ScaledSpace.LocalToScaledSpace(position), bodyTransform.rotation)); } }
+    // Longitude 0 lies along world x at UT 0.
+    double TurnRadians { get { return Planetarium.GetUniversalTime() / rotationPeriod % 1 * 2 * Math.PI; } }
+    Quaternion Rotation { get { return Quaternion.AngleAxis((float)(TurnRadians * 180 / Math.PI), Vector3.up); } }
+    public Transform bodyTransform { get { return new Transform((Vector3)position, Rotation); } }
+    public GameObject scaledBody { get { return new GameObject(new Transform((Vector3)ScaledSpace.LocalToScaledSpace(position), Rotation)); } }
     // The spin in the body's own frame, in the axis order that the capture swaps back.
     public Vector3d angularVelocity { get { return new Vector3d(0, 0, -2 * Math.PI / rotationPeriod); } }
 
