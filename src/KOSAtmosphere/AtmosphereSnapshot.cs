@@ -70,13 +70,13 @@ namespace KOSAtmosphere
         /// precision.
         /// </summary>
         internal FloatVector Apply(FloatVector p) {
-            float two = 2f, xx2 = X * two, yy2 = Y * two, zz2 = Z * two;
-            float xxx = X * xx2, yyy = Y * yy2, zzz = Z * zz2;
-            float xyy = X * yy2, xzz = X * zz2, yzz = Y * zz2, wxx = W * xx2, wyy = W * yy2, wzz = W * zz2;
+            float x2 = X * 2f, y2 = Y * 2f, z2 = Z * 2f;
+            float xx = X * x2, yy = Y * y2, zz = Z * z2;
+            float xy = X * y2, xz = X * z2, yz = Y * z2, wx = W * x2, wy = W * y2, wz = W * z2;
             return new FloatVector(
-                    (1f - (yyy + zzz)) * p.X + (xyy - wzz) * p.Y + (xzz + wyy) * p.Z,
-                    (xyy + wzz) * p.X + (1f - (xxx + zzz)) * p.Y + (yzz - wxx) * p.Z,
-                    (xzz - wyy) * p.X + (yzz + wxx) * p.Y + (1f - (xxx + yyy)) * p.Z);
+                    (1f - (yy + zz)) * p.X + (xy - wz) * p.Y + (xz + wy) * p.Z,
+                    (xy + wz) * p.X + (1f - (xx + zz)) * p.Y + (yz - wx) * p.Z,
+                    (xz - wy) * p.X + (yz + wx) * p.Y + (1f - (xx + yy)) * p.Z);
         }
     }
 
