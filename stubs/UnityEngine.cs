@@ -35,6 +35,7 @@ namespace UnityEngine
     public static class Mathf
     {
         public static float Sign(float f) { return f >= 0f ? 1f : -1f; }
+        public const float Rad2Deg = 57.29578f;
     }
 
     public class MonoBehaviour { }

@@ -294,12 +294,12 @@ namespace KOSAtmosphere
             // When the daily range is almost flat, the midpoint is used instead of dividing by a
             // near-zero range.
             if(range>.001){sun1=(lagged-sunAntiAxial)/range;if(Double.IsNaN(sun1))sun1=lagged>.5?1:0;}else sun1=sunAntiAxial+range*.5;
-            float latitude=(float)(Math.PI/2-lat)*57.29578f;
+            float latitude=(float)(Math.PI/2-lat)*Mathf.Rad2Deg;
             double seasonAnomaly=anomaly;double seasonEccFraction=eccFraction;
             if(seasonOrbit!=null&&elapsed!=0){ if(!seasonReady)seasonState=seasonOrbit.StateAt(elapsed);double deltaAnomaly=seasonState.TrueAnomaly-seasonAnomaly0;seasonAnomaly+=deltaAnomaly;if(!Double.IsNaN(seasonEccFraction))seasonEccFraction+=(seasonState.Radius-seasonRadius0)/eccSpan;}
             // Float % can return a negative result, so 360 is added to keep the longitude in [0,
             // 360).
-            float longitude=((float)seasonAnomaly*57.29578f+360f)%360f;if(longitude<0)longitude+=360f;
+            float longitude=((float)seasonAnomaly*Mathf.Rad2Deg+360f)%360f;if(longitude<0)longitude+=360f;
             double latAdjust=latBias.Evaluate(latitude)+latMult.Evaluate(latitude)*sun1+axialBias.Evaluate(longitude)*axialMult.Evaluate(latitude)+(Double.IsNaN(seasonEccFraction)?0f:eccBias.Evaluate((float)seasonEccFraction));
             // Pressure is in kPa here and is scaled by 1000 when returned. Normalised curves take
             // h/depth and scale the sea-level pressure by a value clamped to 0..1.
