@@ -249,7 +249,7 @@ namespace KOSAtmosphere
         /// This is H = R*T/(M*g) with g = mu/r², where r = radius + altitude. It returns 0 when
         /// there is no air or when molar or mu is not positive.
         /// </summary>
-        public double ScaleHeight(double altitude, double temperatureK) { double half=radius+altitude; return !hasAir||!(molar>0)||!(mu>0)?0:gas*temperatureK*half*half/(molar*mu);}
+        public double ScaleHeight(double altitude, double temperatureK) { double r=radius+altitude; return !hasAir||!(molar>0)||!(mu>0)?0:gas*temperatureK*r*r/(molar*mu);}
         public double AltitudeForDensity(double density){
             RequireFinite(density,"density"); if(density<0) throw new ArgumentOutOfRangeException("density");
             // Densities at or above the surface value map to altitude 0. A density of zero, or a
@@ -282,19 +282,19 @@ namespace KOSAtmosphere
             AtmosphereVector localSun=relativeSun-up*((radius+h)*inverseScale);
             FloatVector sunDir=new FloatVector(localSun.Normalized),localUp=new FloatVector(up),axisLocal=new FloatVector(axis);
             double cosAxial=FloatVector.Dot(sunDir,axisLocal);
-            double lat=AcosLikeNative(FloatVector.Dot(axisLocal,localUp));
+            double colatitude=AcosLikeNative(FloatVector.Dot(axisLocal,localUp));
             double boundAxial=AcosLikeNative(cosAxial);
             // These are the largest and smallest daily sun factors possible at this latitude. They
             // are used to normalise the lagged factor into 0..1.
-            double sunAxial=(1+Math.Cos(boundAxial-lat))*.5,sunAntiAxial=(1+Math.Cos(boundAxial+lat))*.5;
+            double sunAxial=(1+Math.Cos(boundAxial-colatitude))*.5,sunAntiAxial=(1+Math.Cos(boundAxial+colatitude))*.5;
             // The angle is folded to 0..PI/2, so the latitude below is unsigned.
-            if(lat>Math.PI/2)lat=Math.PI-lat;
+            if(colatitude>Math.PI/2)colatitude=Math.PI-colatitude;
             double lagged=(1+FloatVector.Dot(sunDir,lag.Apply(localUp)))*.5;
             double range=sunAxial-sunAntiAxial;double sun1=lagged;
             // When the daily range is almost flat, the midpoint is used instead of dividing by a
             // near-zero range.
             if(range>.001){sun1=(lagged-sunAntiAxial)/range;if(Double.IsNaN(sun1))sun1=lagged>.5?1:0;}else sun1=sunAntiAxial+range*.5;
-            float latitude=(float)(Math.PI/2-lat)*Mathf.Rad2Deg;
+            float latitude=(float)(Math.PI/2-colatitude)*Mathf.Rad2Deg;
             double seasonAnomaly=anomaly;double seasonEccFraction=eccFraction;
             if(seasonOrbit!=null&&elapsed!=0){ if(!seasonReady)seasonState=seasonOrbit.StateAt(elapsed);double deltaAnomaly=seasonState.TrueAnomaly-seasonAnomaly0;seasonAnomaly+=deltaAnomaly;if(!Double.IsNaN(seasonEccFraction))seasonEccFraction+=(seasonState.Radius-seasonRadius0)/eccSpan;}
             // Float % can return a negative result, so 360 is added to keep the longitude in [0,
