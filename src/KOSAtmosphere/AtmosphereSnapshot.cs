@@ -296,7 +296,7 @@ namespace KOSAtmosphere
             if(range>.001){sun1=(lagged-sunAntiAxial)/range;if(Double.IsNaN(sun1))sun1=lagged>.5?1:0;}else sun1=sunAntiAxial+range*.5;
             float latitude=(float)(Math.PI/2-colatitude)*Mathf.Rad2Deg;
             double seasonAnomaly=anomaly;double seasonEccFraction=eccFraction;
-            if(seasonOrbit!=null&&elapsed!=0){ if(!seasonReady)seasonState=seasonOrbit.StateAt(elapsed);double deltaAnomaly=seasonState.TrueAnomaly-seasonAnomaly0;seasonAnomaly+=deltaAnomaly;if(!Double.IsNaN(seasonEccFraction))seasonEccFraction+=(seasonState.Radius-seasonRadius0)/eccSpan;}
+            if(seasonOrbit!=null&&elapsed!=0){ if(!seasonReady)seasonState=seasonOrbit.StateAt(elapsed);seasonAnomaly+=seasonState.TrueAnomaly-seasonAnomaly0;if(!Double.IsNaN(seasonEccFraction))seasonEccFraction+=(seasonState.Radius-seasonRadius0)/eccSpan;}
             // Float % can return a negative result, so 360 is added to keep the longitude in [0,
             // 360).
             float longitude=((float)seasonAnomaly*Mathf.Rad2Deg+360f)%360f;if(longitude<0)longitude+=360f;

@@ -82,7 +82,7 @@ namespace KOSAtmosphere
             d.Lag = new FloatRotation(rot.x, rot.y, rot.z, rot.w);
             // Measured in scaled space, so the offset is divided by InverseScale later to get
             // metres; e.g. a factor of 6000 turns 1 scaled unit into 6000 m.
-            d.SunFromCenter = Copy((Vector3d)sun.scaledBody.transform.position - ScaledSpace.LocalToScaledSpace(body.position));
+            d.SunFromCenter = Copy(sun.scaledBody.transform.position - ScaledSpace.LocalToScaledSpace(body.position));
             d.InverseScale = ScaledSpace.InverseScaleFactor;
             Orbit main = CelestialBody.GetBodyReferencing(body, sun).orbit;
             d.SeasonOrbit = CopyOrbit(main, d.Epoch);
