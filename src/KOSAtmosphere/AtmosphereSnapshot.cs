@@ -83,7 +83,7 @@ namespace KOSAtmosphere
     internal struct CurveKey
     {
         internal readonly float Time, Value, InTangent, OutTangent;
-        internal CurveKey(float t,float v,float a,float b){Time=t;Value=v;InTangent=a;OutTangent=b;}
+        internal CurveKey(float time,float value,float inTangent,float outTangent){Time=time;Value=value;InTangent=inTangent;OutTangent=outTangent;}
     }
 
     internal sealed class HermiteCurve
