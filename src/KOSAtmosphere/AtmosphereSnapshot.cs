@@ -290,17 +290,17 @@ namespace KOSAtmosphere
             // The angle is folded to 0..PI/2, so the latitude below is unsigned.
             if(colatitude>Math.PI/2)colatitude=Math.PI-colatitude;
             double lagged=(1+FloatVector.Dot(sunDir,lag.Apply(localUp)))*.5;
-            double range=sunAxial-sunAntiAxial;double sun1=lagged;
+            double range=sunAxial-sunAntiAxial;double normalizedSun=lagged;
             // When the daily range is almost flat, the midpoint is used instead of dividing by a
             // near-zero range.
-            if(range>.001){sun1=(lagged-sunAntiAxial)/range;if(Double.IsNaN(sun1))sun1=lagged>.5?1:0;}else sun1=sunAntiAxial+range*.5;
+            if(range>.001){normalizedSun=(lagged-sunAntiAxial)/range;if(Double.IsNaN(normalizedSun))normalizedSun=lagged>.5?1:0;}else normalizedSun=sunAntiAxial+range*.5;
             float latitude=(float)(Math.PI/2-colatitude)*Mathf.Rad2Deg;
             double seasonAnomaly=anomaly;double seasonEccFraction=eccFraction;
             if(seasonOrbit!=null&&elapsed!=0){ if(!seasonReady)seasonState=seasonOrbit.StateAt(elapsed);seasonAnomaly+=seasonState.TrueAnomaly-seasonAnomaly0;if(!Double.IsNaN(seasonEccFraction))seasonEccFraction+=(seasonState.Radius-seasonRadius0)/eccSpan;}
             // Float % can return a negative result, so 360 is added to keep the longitude in [0,
             // 360).
             float longitude=((float)seasonAnomaly*Mathf.Rad2Deg+360f)%360f;if(longitude<0)longitude+=360f;
-            double latAdjust=latBias.Evaluate(latitude)+latMult.Evaluate(latitude)*sun1+axialBias.Evaluate(longitude)*axialMult.Evaluate(latitude)+(Double.IsNaN(seasonEccFraction)?0f:eccBias.Evaluate((float)seasonEccFraction));
+            double latAdjust=latBias.Evaluate(latitude)+latMult.Evaluate(latitude)*normalizedSun+axialBias.Evaluate(longitude)*axialMult.Evaluate(latitude)+(Double.IsNaN(seasonEccFraction)?0f:eccBias.Evaluate((float)seasonEccFraction));
             // Pressure is in kPa here and is scaled by 1000 when returned. Normalised curves take
             // h/depth and scale the sea-level pressure by a value clamped to 0..1.
             double p=usePressure?(pressureNormalized?(float)((float)pressureSea*Clamp01(pressure.Evaluate((float)(h/depth)))):pressure.Evaluate((float)h)):pressureSea*Math.Pow(1-lapse*h/tempSea,gasLapse);
