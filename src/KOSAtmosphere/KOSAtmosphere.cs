@@ -80,8 +80,8 @@ namespace KOSAtmosphere
             // retrograde spinner turns the other way.
             Quaternion rot = Quaternion.AngleAxis(45f * Mathf.Sign((float)body.rotationPeriod), body.bodyTransform.up);
             d.Lag = new FloatRotation(rot.x, rot.y, rot.z, rot.w);
-            // Measured in scaled space, so the offset is divided by InverseScale later to get
-            // metres; e.g. a factor of 6000 turns 1 scaled unit into 6000 m.
+            // Measured in scaled space, so offsets in metres are multiplied by InverseScale later to
+            // match; e.g. a factor of 1/6000 turns 6000 m into 1 scaled unit.
             d.SunFromCenter = Copy(sun.scaledBody.transform.position - ScaledSpace.LocalToScaledSpace(body.position));
             d.InverseScale = ScaledSpace.InverseScaleFactor;
             Orbit main = CelestialBody.GetBodyReferencing(body, sun).orbit;
