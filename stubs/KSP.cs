@@ -20,9 +20,9 @@ public struct Vector3d
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPAddon : Attribute
 {
-    public enum Startup { Instantly, MainMenu, Flight }
-    public Startup startup; public bool once;
-    public KSPAddon(Startup startup, bool once) { this.startup = startup; this.once = once; }
+    public enum Startup { Instantly }
+    // The host creates every marked class at start-up; when and how often are not modelled.
+    public KSPAddon(Startup startup, bool once) { }
 }
 
 public class FloatCurve

@@ -54,8 +54,8 @@ namespace UnityEngine
         public GameObject(Transform transform) { this.transform = transform; }
     }
 
-    public enum WrapMode { Default = 0, Once = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
-    public enum WeightedMode { None, In, Out, Both }
+    public enum WrapMode { Loop = 2, PingPong = 4, ClampForever = 8 }
+    public enum WeightedMode { None, Both = 3 }
 
     public struct Keyframe
     {
